@@ -109,6 +109,14 @@ public partial class PanelWindow : Window
 
     private void FocusFirstCard() => FindChild<ItemCard>(this)?.Focus();
 
+    /// <summary>The first element of type T below parent, depth first.</summary>
+    private static T? FindChild<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int i = 0; i < VisualTreeHelper.GetChildrenCount(parent); i++)
+            if (VisualTreeHelper.GetChild(parent, i) is var c && (c as T ?? FindChild<T>(c)) is { } hit) return hit;
+        return null;
+    }
+
     public void HidePanel()
     {
         if (!IsVisible) return;
