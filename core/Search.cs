@@ -58,7 +58,9 @@ public static class FolderRanker
         foreach (var p in profiles)
         {
             var own = DocSearch.Terms(Leaf(p.Path));
-            var s = own.Count(words.Contains) * 2 + p.Words.Count(words.Contains) / (1.0 + Math.Sqrt(p.Words.Count));
+            // German compounds: the folder "Strom" fits "Stromrechnung", "Rechnungen" fits "Rechnung".
+            var s = own.Count(t => words.Any(w => Math.Min(t.Length, w.Length) >= 3 && (w.StartsWith(t) || t.StartsWith(w)))) * 2
+                + p.Words.Count(words.Contains) / (1.0 + Math.Sqrt(p.Words.Count));
             if (s > 0) scores[p.Path] = s;
         }
         foreach (var h in history.Where(h => h.Key == key && key != "|" && Directory.Exists(h.Folder)))
