@@ -61,10 +61,24 @@ public sealed class Store
         Cmd(c, "DELETE FROM chunks WHERE path = $p", ("$p", path)).ExecuteNonQuery();
         Cmd(c, "INSERT OR REPLACE INTO docs(path, title, stamp) VALUES($p, $t, $s)",
             ("$p", path), ("$t", System.IO.Path.GetFileNameWithoutExtension(path)), ("$s", stamp)).ExecuteNonQuery();
-        var words = text.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries);
-        for (int i = 0; i < words.Length; i += ChunkWords)
-            Cmd(c, "INSERT INTO chunks(path, text) VALUES($p, $x)", ("$p", path), ("$x", string.Join(' ', words.Skip(i).Take(ChunkWords)))).ExecuteNonQuery();
+        foreach (var chunk in Chunks(text))
+            Cmd(c, "INSERT INTO chunks(path, text) VALUES($p, $x)", ("$p", path), ("$x", chunk)).ExecuteNonQuery();
         tx.Commit();
+    }
+
+    /// <summary>Whole lines of about ChunkWords words, so an answer can quote a line as it stands.</summary>
+    static IEnumerable<string> Chunks(string text)
+    {
+        var lines = new List<string>();
+        int words = 0;
+        foreach (var line in text.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0))
+        {
+            lines.Add(line);
+            if ((words += line.Split(' ').Length) < ChunkWords) continue;
+            yield return string.Join('\n', lines);
+            (lines, words) = ([], 0);
+        }
+        if (lines.Count > 0) yield return string.Join('\n', lines);
     }
 
     public void Remove(string path)

@@ -70,3 +70,26 @@ public sealed class Sandbox
         Assert.True(cond());
     }
 }
+
+/// <summary>The stand-in server of stubs/, started once, on a free loopback port.</summary>
+public static class Stub
+{
+    public static readonly string Files = Directory.CreateTempSubdirectory("ablage-files").FullName;
+
+    static readonly Lazy<string> Started = new(() =>
+    {
+        var app = Ablage.Stubs.StubServer.Create(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=Warning"], Files);
+        app.StartAsync().GetAwaiter().GetResult();
+        return app.Urls.First();
+    });
+
+    /// <summary>Points the program's server addresses at the stand-in.</summary>
+    public static void Use()
+    {
+        var url = Started.Value;
+        Environment.SetEnvironmentVariable("ABLAGE_CLOUD_URL", url);
+        Environment.SetEnvironmentVariable("ABLAGE_OPENAI_URL", url + "/v1");
+        Environment.SetEnvironmentVariable("ABLAGE_DOWNLOAD_URL", url + "/files");
+        Environment.SetEnvironmentVariable("ABLAGE_UPDATE_URL", url + "/update");
+    }
+}
