@@ -52,7 +52,8 @@ public sealed partial class AppState : Observable
     /// </summary>
     public async Task<ItemVM?> Ingest(string path, bool move = false, bool prompt = false)
     {
-        if (!File.Exists(path)) return null;
+        // A card that waits already is not made twice, as when Undo moves a scan back into the watched folder.
+        if (!File.Exists(path) || Items.Any(i => i.Path.Equals(path, StringComparison.OrdinalIgnoreCase))) return null;
         var text = await Task.Run(() => { try { return Library.ReadText(path); } catch { return ""; } });
         var fields = await Analyze(text);
         var item = new ItemVM(path, text, fields, Settings, move);
@@ -112,16 +113,17 @@ public sealed partial class AppState : Observable
     public void Undo()
     {
         if (!_undo.TryPop(out var f)) { Message = "Nichts rückgängig zu machen."; return; }
+        // The card is back before the file, so the scan folder's watcher finds it waiting.
+        Items.Insert(0, f.Item);
         try
         {
             if (f.Item.Move) File.Move(f.Path, f.Item.Path); else File.Delete(f.Path);
             Store.Remove(f.Path);
             Store.RemoveFiling(f.FilingId);
             Recent.Remove(f);
-            Items.Insert(0, f.Item);
             Message = $"„{f.Item.Name}“ ist wieder im Eingang.";
         }
-        catch (Exception ex) { Message = "Rückgängig ging nicht: " + ex.Message; }
+        catch (Exception ex) { Items.Remove(f.Item); Message = "Rückgängig ging nicht: " + ex.Message; }
     }
 
     public string? BestFolder(string spoken) => FolderRanker.Fuzzy(spoken, Index.Profiles.Select(p => p.Path), 1).FirstOrDefault();

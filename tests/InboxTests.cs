@@ -99,6 +99,11 @@ public class InboxTests
         File.WriteAllText(Path.Combine(s.Settings.ScanFolder, "scan.txt"), Sandbox.Invoice);
         await Sandbox.Until(() => s.Items.Count == 1 && note != null);
         Assert.True(s.Items[0].Move);
+        // Undo moves the scan back into the watched folder; its card returns once, not twice.
+        s.FileItem(s.Items[0]);
+        s.Undo();
+        await Task.Delay(1500);
+        Assert.Single(s.Items);
     }
 
     [Fact]
