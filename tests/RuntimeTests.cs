@@ -42,7 +42,7 @@ public class RuntimeTests
         var build = Directory.CreateTempSubdirectory("llama").FullName;
         var server = Path.Combine(build, OperatingSystem.IsWindows() ? "llama-server.exe" : "llama-server");
         File.WriteAllText(server, "#!/bin/sh\necho \"$@\" > \"$(dirname \"$0\")/args.txt\"\n");
-        File.SetUnixFileMode(server, (UnixFileMode)0b111_101_101);
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(server, (UnixFileMode)0b111_101_101);
         var zip = Path.Combine(Stub.Files, LocalRuntime.LlamaCpu.File);
         File.Delete(zip);
         ZipFile.CreateFromDirectory(build, zip);
