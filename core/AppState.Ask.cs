@@ -68,10 +68,13 @@ public sealed partial class AppState
 
     async Task<DocFields> Analyze(string text)
     {
-        // The senders filed before, so the AI spells a known sender the same way again.
-        var known = Store.History().Select(h => h.Key.Split('|')[0]).Where(f => f.Length > 0).Distinct().Take(30).ToList();
         if (text.Trim().Length > 0 && Ai() is { } ai)
-            try { return await ai.AnalyzeAsync(text, known, CancellationToken.None); }
+            try
+            {
+                // The senders filed before, so the AI spells a known sender the same way again.
+                var known = Store.History().Select(h => h.Key.Split('|')[0]).Where(f => f.Length > 0).Distinct().Take(30).ToList();
+                return await ai.AnalyzeAsync(text, known, CancellationToken.None);
+            }
             catch (Exception ex) { Fallback(ex); }
         return RuleExtractor.Extract(text);
     }
