@@ -88,6 +88,9 @@ public partial class App : Application
     /// <summary>Brings the main window up, on the given page or where it was.</summary>
     public void ShowMain(string? page)
     {
+        // The window's own Loaded shows the ask page after the first Bring, so on the first
+        // opening the page asked for has to follow it.
+        if (page is not null && !_main.IsLoaded) _main.Loaded += (_, _) => _main.Show(page);
         _main.Bring();
         if (page is not null) _main.Show(page);
     }

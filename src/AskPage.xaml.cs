@@ -12,7 +12,8 @@ public partial class AskPage : UserControl
     {
         InitializeComponent();
         DataContext = S;
-        Preview.Closed += () => ShowDocument(null);
+        // The hit is unselected so that it opens again when chosen once more.
+        Preview.Closed += () => { Results.SelectedIndex = -1; ShowDocument(null); };
     }
 
     public void FocusSearch() { Question.Focus(); Question.SelectAll(); }

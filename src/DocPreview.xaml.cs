@@ -10,6 +10,8 @@ public partial class DocPreview : UserControl
     /// <summary>Old and new path of a moved document.</summary>
     public event Action<string, string>? Moved;
     private string? _path;
+    // The text that was read, for the folder picker; the body shows placeholders instead.
+    private string _text = "";
 
     public DocPreview() => InitializeComponent();
 
@@ -18,14 +20,19 @@ public partial class DocPreview : UserControl
     private async void Load()
     {
         var p = _path;
+        _text = "";
         Visibility = p is null ? Visibility.Collapsed : Visibility.Visible;
         if (p is null) return;
         NameText.Text = System.IO.Path.GetFileName(p);
         Info.Text = System.IO.Path.GetDirectoryName(p);
         Body.Text = "…";
-        var text = await Task.Run(() => { try { return Library.ReadText(p); } catch (Exception ex) { return "Nicht lesbar: " + ex.Message; } });
+        Exception? error = null;
+        var text = await Task.Run(() => { try { return Library.ReadText(p); } catch (Exception ex) { error = ex; return ""; } });
         // Another document may have been chosen while this one was read.
-        if (p == _path) Body.Text = text.Length > 0 ? text[..Math.Min(text.Length, 8000)] : "Kein Text – „Öffnen“ zeigt das Dokument.";
+        if (p != _path) return;
+        _text = text;
+        Body.Text = error is not null ? "Nicht lesbar: " + error.Message
+            : text.Length > 0 ? text[..Math.Min(text.Length, 8000)] : "Kein Text – „Öffnen“ zeigt das Dokument.";
     }
 
     private void OpenClick(object s, RoutedEventArgs e) { if (_path is { } p) AppState.Open(p); }
@@ -34,7 +41,7 @@ public partial class DocPreview : UserControl
     private void MoveClick(object s, RoutedEventArgs e)
     {
         if (_path is not { } old) return;
-        FolderPicker.Open(MoveBtn, Body.Text, folder =>
+        FolderPicker.Open(MoveBtn, _text, folder =>
         {
             try
             {
