@@ -211,8 +211,8 @@ public partial class CommandPalette : UserControl
                 // Marked handled first so Enter never reaches the TextBox, even when nothing runs.
                 e.Handled = true;
                 // A selected row wins over the typed text. The palette closes before the action
-                // runs.
-                if (List.SelectedItem is Item it && it.Run != null) { Close(); it.Run(); return; }
+                // runs, except for the shortcut list, which the palette shows itself.
+                if (List.SelectedItem is Item it && it.Run != null) { if (it.Run != (Action)ShowShortcuts) Close(); it.Run(); return; }
                 if (Input.Text.Trim().Length > 0)
                 {
                     var q = Input.Text.Trim();
@@ -227,7 +227,7 @@ public partial class CommandPalette : UserControl
         // Template elements carry the row as their DataContext. Clicks on headers or empty space
         // do nothing.
         if ((e.OriginalSource as FrameworkElement)?.DataContext is Item it && it.Run != null)
-        { Close(); it.Run(); }
+        { if (it.Run != (Action)ShowShortcuts) Close(); it.Run(); }
     }
 
     private void BackdropClick(object s, MouseButtonEventArgs e) => Close();

@@ -60,8 +60,8 @@ public partial class DocumentsPage : UserControl
         });
 
         var item = new TreeViewItem { Header = panel, Tag = path, ToolTip = path };
-        // The string stands in until the first expand. The Expanded handler and NewFolder both
-        // look for a lone string child to know the folder has not been loaded.
+        // The string stands in until the first expand. The Expanded handler looks for a lone
+        // string child to know the folder has not been loaded.
         if (HasSubfolders(path)) item.Items.Add("…"); // placeholder so the arrow appears
 
         item.Expanded += (_, e) =>
@@ -189,12 +189,11 @@ public partial class DocumentsPage : UserControl
         try
         {
             Directory.CreateDirectory(path);
-            // Drops the placeholder before adding. Otherwise expanding later would see two items,
-            // skip loading, and hide the other subfolders.
-            if (parent.Items.Count == 1 && parent.Items[0] is string) parent.Items.Clear();
-            var node = Node(path);
-            parent.Items.Add(node);
+            // Expanding first loads a folder still holding its placeholder, the new one among its
+            // other subfolders. A folder loaded before gets only the new node.
             parent.IsExpanded = true;
+            var node = parent.Items.OfType<TreeViewItem>().FirstOrDefault(i => string.Equals(i.Tag as string, path, StringComparison.OrdinalIgnoreCase));
+            if (node is null) parent.Items.Add(node = Node(path));
             node.IsSelected = true;
         }
         catch (Exception ex) { FolderInfo.Text = "Ordner anlegen ging nicht: " + ex.Message; }

@@ -72,7 +72,7 @@ public partial class ItemCard : UserControl
         var typed = NameBox.Text;
         // Hints start at two typed characters; an exact match is excluded so the hint never
         // repeats the text.
-        if (!NameBox.IsKeyboardFocused || typed.Length < 2) { Completion.Visibility = Visibility.Collapsed; return; }
+        if (!NameBox.IsKeyboardFocused || typed.Length < 2) { Completion.Visibility = Visibility.Collapsed; Completion.Tag = null; return; }
         var matches = S.Store.PreviousNames(typed, 5).Concat(it.Suggestions).Concat(it.Fields.Schlagworte)
             .Where(x => x.StartsWith(typed, StringComparison.OrdinalIgnoreCase) && !x.Equals(typed, StringComparison.OrdinalIgnoreCase))
             .Distinct(StringComparer.OrdinalIgnoreCase).Take(3).ToList();

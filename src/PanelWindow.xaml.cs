@@ -71,7 +71,8 @@ public partial class PanelWindow : Window
         if (!IsVisible)
         {
             // Shown fully transparent so the layout can be measured and placed before the fade-in
-            // makes it visible.
+            // makes it visible. The last fade still holds its end value, so it is removed first.
+            BeginAnimation(OpacityProperty, null);
             Opacity = 0;
             Show();
         }

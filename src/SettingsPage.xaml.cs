@@ -112,10 +112,12 @@ public partial class SettingsPage : UserControl
 
     /// <summary>
     /// The models load in order embed, chat, then the Vulkan or CPU runtime; after an exception the
-    /// finally block still re-enables the button, hides the bar and recounts what is missing.
+    /// finally block still re-enables the button, hides the bar and recounts what is missing, and
+    /// then shows the error in place of the count.
     /// </summary>
     private async void DownloadModels(object s, RoutedEventArgs e)
     {
+        string? failed = null;
         DownloadBtn.IsEnabled = false;
         ModelProgress.Visibility = Visibility.Visible;
         try
@@ -129,8 +131,8 @@ public partial class SettingsPage : UserControl
                 await S.Runtime.EnsureAsync(LocalRuntime.HasVulkan ? LocalRuntime.LlamaVulkan : LocalRuntime.LlamaCpu, CancellationToken.None);
             });
         }
-        catch (Exception ex) { ModelState.Text = "Unterbrochen: " + ex.Message + " – beim nächsten Mal geht es dort weiter."; }
-        finally { DownloadBtn.IsEnabled = true; ModelProgress.Visibility = Visibility.Collapsed; UpdateLocal(); }
+        catch (Exception ex) { failed = "Unterbrochen: " + ex.Message + " – beim nächsten Mal geht es dort weiter."; }
+        finally { DownloadBtn.IsEnabled = true; ModelProgress.Visibility = Visibility.Collapsed; UpdateLocal(); if (failed is not null) ModelState.Text = failed; }
     }
 
     /// <summary>
