@@ -152,6 +152,6 @@ public static class Highlight
 public sealed class StatusBrushConverter : IValueConverter
 {
     public object Convert(object v, Type t, object p, CultureInfo c)
-        => System.Windows.Application.Current.Resources[v as string ?? "Good"];
+        => Application.Current.Resources[v as string ?? "Good"];
     public object ConvertBack(object v, Type t, object p, CultureInfo c) => throw new NotSupportedException();
 }

@@ -47,7 +47,7 @@ public partial class DocumentsPage : UserControl
 
     private TreeViewItem Node(string path, bool root = false)
     {
-        var panel = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var panel = new StackPanel { Orientation = Orientation.Horizontal };
         panel.Children.Add(new TextBlock
         {
             Style = (Style)FindResource("Glyph"), Text = "\uE8B7",

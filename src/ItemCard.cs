@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Ablage.Core;
-using Brushes = System.Windows.Media.Brushes;
 
 namespace Ablage;
 
@@ -82,11 +81,11 @@ public partial class ItemCard : UserControl
         Completion.Tag = matches.FirstOrDefault();
         Completion.Visibility = matches.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
-    protected override void OnPreviewKeyDown(System.Windows.Input.KeyEventArgs e)
+    protected override void OnPreviewKeyDown(KeyEventArgs e)
     {
         // Tab is taken only while a hint exists; otherwise it falls through to normal focus
         // movement.
-        if (e.Key == System.Windows.Input.Key.Tab && NameBox.IsKeyboardFocused
+        if (e.Key == Key.Tab && NameBox.IsKeyboardFocused
             && Completion.Tag is string ghost && It is { } it)
         {
             it.Name = ghost;
@@ -110,7 +109,7 @@ public partial class ItemCard : UserControl
         // the item.
         Action<string> partial = t => Dispatcher.BeginInvoke(() => it.Transcript = t);
         speech.Partial += partial;
-        MicGlyph.Foreground = (System.Windows.Media.Brush)FindResource("Accent");
+        MicGlyph.Foreground = (Brush)FindResource("Accent");
         try
         {
             var text = await speech.ListenAsync(_voice.Token);

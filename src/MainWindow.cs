@@ -30,15 +30,15 @@ public partial class MainWindow : Window
             // While onboarding covers the window, shortcuts are ignored so they cannot navigate
             // behind it.
             if (Overlay.Visibility == Visibility.Visible) return;
-            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == System.Windows.Input.Key.K)
+            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.K)
             { OpenPalette(this, new RoutedEventArgs()); e.Handled = true; }
-            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == System.Windows.Input.Key.F)
+            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.F)
             { Show("ask"); _pages["ask"].Let(p => ((AskPage)p).FocusSearch()); e.Handled = true; }
-            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == System.Windows.Input.Key.D1)
+            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.D1)
             { Show("ask"); e.Handled = true; }
-            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == System.Windows.Input.Key.D2)
+            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.D2)
             { Show("inbox"); e.Handled = true; }
-            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == System.Windows.Input.Key.D3)
+            if (Keyboard.Modifiers == ModifierKeys.Control && e.Key == Key.D3)
             { Show("docs"); e.Handled = true; }
         };
         Closing += (_, e) =>

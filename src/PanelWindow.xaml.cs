@@ -99,7 +99,7 @@ public partial class PanelWindow : Window
         {
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
         };
-        BeginAnimation(Window.OpacityProperty, fade);
+        BeginAnimation(OpacityProperty, fade);
         Slide.BeginAnimation(TranslateTransform.YProperty, slide);
 
         if (S.Items.Count == 0)
